@@ -1,0 +1,8 @@
+using Abp.Application.Services;
+
+namespace Saas.DbTables.Application
+{
+    public interface IDraraNixAppService : IApplicationService
+    {
+    }
+}
