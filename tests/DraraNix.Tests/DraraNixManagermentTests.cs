@@ -88,8 +88,10 @@ namespace DraraNix.Tests
         [Fact]
         public async Task DeleteRemovesTheDescriptionAndItsEntries()
         {
-            var (_, orders) = await CustomersAndOrders("t3_");
+            var (customers, orders) = await CustomersAndOrders("t3_");
 
+            Assert.Contains("【外键】", (await Assert.ThrowsAsync<Exception>(() => managerment.DeleteAsync(customers.Id))).Message);
+            Assert.Equal(2, (await managerment.Get(customers.Id)).TableColumnEntry.Count);
             await managerment.DeleteAsync(orders.Id);
 
             Assert.Equal(0, fixture.Scalar<int>(@"select (select count(*) from WELTENEX_DbTable where Id = @Id)
@@ -122,10 +124,12 @@ namespace DraraNix.Tests
         [Fact]
         public async Task GetTableStructureReadsTheLiveTable()
         {
-            fixture.Execute("drop table if exists t6_live; create table t6_live (Id int primary key, Name varchar(20) null default 'none')");
+            // information_schema, another schema on the server, has a table EVENTS too.
+            fixture.Execute("drop table if exists events; create table events (Id int primary key, Name varchar(20) null default 'none')");
 
-            var columns = (await managerment.GetTableStructure("t6_live")).ToDictionary(c => c.Column);
+            var columns = (await managerment.GetTableStructure("events")).ToDictionary(c => c.Column);
 
+            Assert.Equal(new[] { "Id", "Name" }, columns.Keys.OrderBy(k => k));
             Assert.Equal(("int", false, true), (columns["Id"].ColumnType, columns["Id"].IsMayNull, columns["Id"].IsPrimaryKey));
             Assert.Equal(("varchar", true, false, "'none'"), (columns["Name"].ColumnType, columns["Name"].IsMayNull, columns["Name"].IsPrimaryKey, columns["Name"].DefaultValue));
         }
@@ -133,16 +137,23 @@ namespace DraraNix.Tests
         [Fact]
         public async Task AllUpdateRedundantDataCopiesTheSourceRowOnly()
         {
-            await CustomersAndOrders("t7_");
+            var (_, orders) = await CustomersAndOrders("t7_");
+            // A second foreign key to the same source: SellerId, whose relation copies Name into SellerName.
+            var withSeller = await managerment.Get(orders.Id);
+            withSeller.TableColumnEntry.AddRange(new[] { "SellerId", "SellerName" }.Select(c => new DraraNixColumnDo { Column = c, ColumnName = c, ColumnType = "varchar" }));
+            withSeller.TableFKeyEntry.Add(new DraraNixFKeyDo { FColumnName = "SellerId", FKeyColumnId = withSeller.TableFKeyEntry[0].FKeyColumnId });
+            withSeller.FKeyRelationEntry.Add(new DraraNixFKeyRelationDo { FColumnName = "SellerId", RColumnName = "SellerName", RKeyColumnId = withSeller.FKeyRelationEntry[0].RKeyColumnId });
+            await managerment.UpdateAsync(withSeller);
             fixture.Execute(@"drop table if exists t7_customers, t7_orders;
                 create table t7_customers (Id int primary key, Name varchar(20));
-                create table t7_orders (Id int primary key, CustomerId int, CustomerName varchar(20));
+                create table t7_orders (Id int primary key, CustomerId int, CustomerName varchar(20), SellerId int, SellerName varchar(20));
                 insert into t7_customers values (1, 'Ann'), (2, 'Bob');
-                insert into t7_orders values (1, 1, null), (2, 2, 'old'), (3, 1, 'old');");
+                insert into t7_orders values (1, 1, null, 2, null), (2, 2, 'old', 1, 'old'), (3, 1, 'old', 1, 'old');");
 
             await managerment.AllUpdateRedundantData(0, 1, "t7_customers");
 
-            Assert.Equal("Ann,old,Ann", fixture.Scalar<string>("select group_concat(coalesce(CustomerName, '') order by Id) from t7_orders"));
+            Assert.Equal("Ann,old,Ann|,Ann,Ann", fixture.Scalar<string>(@"select concat(group_concat(coalesce(CustomerName, '') order by Id), '|',
+                group_concat(coalesce(SellerName, '') order by Id)) from t7_orders"));
         }
 
         [Fact]
@@ -169,11 +180,18 @@ namespace DraraNix.Tests
             withoutName.TableColumnEntry.RemoveAll(c => c.Column == "Name");
             var withoutFKey = await managerment.Get(orders.Id);
             withoutFKey.TableFKeyEntry.Clear();
+            var withOrdersColumn = await managerment.Get(customers.Id);
+            withOrdersColumn.TableColumnEntry.Add(new DraraNixColumnDo { Id = orders.TableColumnEntry[2].Id, Column = "Taken", ColumnName = "Taken", ColumnType = "varchar" });
+            var renamed = await managerment.Get(customers.Id);
+            renamed.DbTable = "t9_orders";
 
             Assert.Contains("【外键】", (await Assert.ThrowsAsync<Exception>(() => managerment.UpdateAsync(withoutId))).Message);
             Assert.Contains("【冗余字段】", (await Assert.ThrowsAsync<Exception>(() => managerment.UpdateAsync(withoutName))).Message);
             Assert.Contains("外键字段已经被冗余字段标记为外键关系", (await Assert.ThrowsAsync<Exception>(() => managerment.UpdateAsync(withoutFKey))).Message);
-            Assert.Equal(2, (await managerment.Get(customers.Id)).TableColumnEntry.Count);
+            Assert.Contains("分录信息存在非法Id", (await Assert.ThrowsAsync<Exception>(() => managerment.UpdateAsync(withOrdersColumn))).Message);
+            Assert.Contains("已经存在【t9_orders】", (await Assert.ThrowsAsync<Exception>(() => managerment.UpdateAsync(renamed))).Message);
+            var customersAfter = await managerment.Get(customers.Id);
+            Assert.Equal(("t9_customers", 2), (customersAfter.DbTable, customersAfter.TableColumnEntry.Count));
             var ordersAfter = await managerment.Get(orders.Id);
             Assert.Equal((3, 1, 1), (ordersAfter.TableColumnEntry.Count, ordersAfter.TableFKeyEntry.Count, ordersAfter.FKeyRelationEntry.Count));
         }

@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Abp.AutoMapper;
 using Castle.Core.Logging;
@@ -45,7 +46,8 @@ namespace Mirero.Saas.DraraNix
 
         /// <summary>
         /// Copies the configured redundant columns from the source row with this id into every
-        /// table that holds copies, one parallel task per target table. tenantId is not read.
+        /// table that holds copies, one parallel task per target table and foreign key. tenantId is
+        /// not read.
         /// Returns true only when every task finishes; any failure is rethrown as a single
         /// Exception.
         /// </summary>
@@ -53,30 +55,36 @@ namespace Mirero.Saas.DraraNix
         {
             var allReCollection = this.getRedundantRelational(tableName);
             var taskList = new List<Task>();
-            // Grouping by target table lets one UPDATE set all copied columns of that table. The
-            // join keys and source table are taken from the group's first row, so every row in a
-            // group is assumed to share them.
-            foreach (var item in allReCollection.GroupBy(g=>g.TargetTableName,s=>s).ToList())
+            // Grouping by target table and join keys lets one UPDATE set all copied columns joined
+            // through the same foreign key. The source table is taken from the group's first row;
+            // every row has the one source table that tableName names.
+            foreach (var item in allReCollection.GroupBy(g=>new { g.TargetTableName, g.TargetFKeyColumnName, g.SourceFKeyColumnName },s=>s).ToList())
             {
-                // Each task runs outside the caller's async flow, so its SQL does not go through
-                // the caller's unit of work.
+                // Each task runs outside the caller's async flow and opens a unit of work of its
+                // own, so its SQL does not go through the caller's unit of work, nor share it with
+                // another task.
+                using (ExecutionContext.SuppressFlow())
                 taskList.Add(Task.Run(() =>
                 {
                     try
                     {
                         var sql = $@"
-update {item.Key} as targetTable
+update {item.Key.TargetTableName} as targetTable
 inner join {item.FirstOrDefault().SourceTableName} as sourceTable
 on targetTable.{item.FirstOrDefault().TargetFKeyColumnName} = sourceTable.{item.FirstOrDefault().SourceFKeyColumnName}
 set {string.Join(",",item.Select(s=>$@"targetTable.`{s.TargetTableFKeyRelationColumnName}` = sourceTable.`{s.SourceTableFKeyRelationColumnName}`")) }
 where sourceTable.Id = {id}
 ";
-                        _repository.Execute(sql);
+                        using (var uwo = unitOfWorkManager.Begin(System.Transactions.TransactionScopeOption.RequiresNew))
+                        {
+                            _repository.Execute(sql);
+                            uwo.Complete();
+                        }
                     }
                     catch (Exception ex)
                     {
                         logger.Error($@"更新【{item.FirstOrDefault().SourceTableName}】冗余数据发生未知错误：{ex.Message}",ex);
-                        throw new Exception($@"更新【{item.FirstOrDefault().SourceTableName}】冗余数据发生未知错误：{ex.Message}");
+                        throw new Exception($@"更新【{item.FirstOrDefault().SourceTableName}】冗余数据发生未知错误：{ex.Message}", ex);
                     }
                 }));
             }
@@ -93,11 +101,11 @@ where sourceTable.Id = {id}
                 for (var i = 0; i < ex.InnerExceptions.Count; i++)
                 {
                     stringBuilder.Append($@"{i + 1}、{ex.InnerExceptions[i].Message}
-staclTrace:{ex.StackTrace}
+staclTrace:{ex.InnerExceptions[i].StackTrace}
 ");
                 }
                 logger.Error($@"更新冗余数据发生未知错误：{stringBuilder}",ex);
-                throw new Exception($@"更新冗余数据发生未知错误：{stringBuilder}");
+                throw new Exception($@"更新冗余数据发生未知错误：{stringBuilder}", ex);
             }
             catch (Exception ex)
             {

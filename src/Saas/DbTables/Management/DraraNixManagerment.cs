@@ -179,21 +179,25 @@ where dbTable.DbTable = @tableName";
         public virtual async Task<DraraNixDo> UpdateAsync(DraraNixDo draraNixDo)
         {
             #region 更新前检查
-            // An Id of 0 skips the existence check, yet the later FId == 0 lookups then match no
-            // stored entry rows.
-            if (draraNixDo.Id != 0)
+            // Only a stored head can be updated; with Id 0 the entry rows would be written under
+            // FId 0, which no head has.
+            if (draraNixDo.Id <= 0)
             {
-                if (draraNixDo.Id < 0)
-                {
-                    throw new Exception("更新操作单据Id必须大于0！");
-                }
+                throw new Exception("更新操作单据Id必须大于0！");
+            }
 
-                var oldDbEntity = await _repository.GetAsync(draraNixDo.Id);
+            var oldDbEntity = await _repository.GetAsync(draraNixDo.Id);
 
-                if (oldDbEntity == null)
-                {
-                    throw new Exception(string.Format("Id：{0} 不存在", draraNixDo.Id));
-                }
+            if (oldDbEntity == null)
+            {
+                throw new Exception(string.Format("Id：{0} 不存在", draraNixDo.Id));
+            }
+
+            // DbTable stays unique, as on create: no other row may hold the new name.
+            var existSource = await _repository.GetAllAsync(g => g.DbTable == draraNixDo.DbTable);
+            if (existSource.Any(a => a.Id != draraNixDo.Id))
+            {
+                throw new Exception("已经存在【" + draraNixDo.DbTable + "】不允许重复");
             }
             #endregion
 
@@ -230,6 +234,15 @@ where dbTable.DbTable = @tableName";
                 // Throws if any column about to be removed is used as a foreign-key target or
                 // redundant-field source by any table, including this one.
                 checkUpdateDeleteColumnEntry(deletedTableColumnEntry);
+
+                // An entry row may carry only the Id of a row this table holds; a row of another
+                // table would be moved here and overwritten.
+                if (draraNixDo.TableColumnEntry.Any(a => a.Id != 0 && !oldTableColumnEntry.Any(o => o.Id == a.Id))
+                    || draraNixDo.TableFKeyEntry.Any(a => a.Id != 0 && !oldTableFKeyEntry.Any(o => o.Id == a.Id))
+                    || draraNixDo.FKeyRelationEntry.Any(a => a.Id != 0 && !oldTableFKeyRelations.Any(o => o.Id == a.Id)))
+                {
+                    throw new Exception("分录信息存在非法Id。更新时Id不等于0的行必须是本单据已有的分录");
+                }
 
                 // Note 删除
                 foreach (var row in deletedFKeyRelationEntry) await _fKeyRelationRepository.DeleteAsync(row);
@@ -313,6 +326,11 @@ where dbTable.DbTable = @tableName";
             // Note 删除字段分录
             var oldTableColumnEntry = await _columnRepository.GetAllAsync(x => x.FId == id);
 
+            // This table's own foreign keys and relations are gone by now, so only a column that
+            // another table still uses as a foreign-key target or redundant source refuses the
+            // delete.
+            checkUpdateDeleteColumnEntry(oldTableColumnEntry.ToList());
+
             foreach (var row in oldTableColumnEntry) await _columnRepository.DeleteAsync(row);
 
             // Note 删除单据
@@ -347,11 +365,12 @@ SELECT
 FROM 
 	INFORMATION_SCHEMA.COLUMNS 
 WHERE 
-	TABLE_NAME = @tableName";
+	TABLE_NAME = @tableName
+	AND TABLE_SCHEMA = DATABASE()";
 
-            // Reads the live schema of the named table. COLUMN_KEY comes from the
-            // INFORMATION_SCHEMA layout used with the backtick-quoted SQL above, and "PRI" there
-            // marks a primary-key column.
+            // Reads the live schema of the named table in the connection's own database.
+            // COLUMN_KEY comes from the INFORMATION_SCHEMA layout used with the backtick-quoted SQL
+            // above, and "PRI" there marks a primary-key column.
             var dynamicSet = _repository.Query<dynamic>(sql, new { tableName });
 
             var result = new List<DraraNixColumnDo>();
