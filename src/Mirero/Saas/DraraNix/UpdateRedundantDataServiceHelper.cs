@@ -29,7 +29,7 @@ namespace Mirero.Saas.DraraNix
         public UpdateRedundantDataServiceHelper(IDapperRepository<DraraNixEntity, int> repository
             , IDapperRepository<DraraNixColumnEntity, int> columnRepository
             , IDapperRepository<DraraNixFKeyEntity, int> fKeyRepository
-            , IDapperRepository<DraraNixFKeyRelationEntity, int> fKeyRelation
+            , IDapperRepository<DraraNixFKeyRelationEntity, int> fKeyRelationRepository
             , IUnitOfWorkManager unitOfWorkManager
             , IObjectMapper objectMapper
             , ILogger logger
@@ -38,7 +38,7 @@ namespace Mirero.Saas.DraraNix
             _repository = repository;
             _columnRepository = columnRepository;
             _fKeyRepository = fKeyRepository;
-            _fKeyRelationRepository = fKeyRelation;
+            _fKeyRelationRepository = fKeyRelationRepository;
             this.unitOfWorkManager = unitOfWorkManager;
             this.objectMapper = objectMapper;
             this.logger = logger;
@@ -75,10 +75,10 @@ on targetTable.{item.FirstOrDefault().TargetFKeyColumnName} = sourceTable.{item.
 set {string.Join(",",item.Select(s=>$@"targetTable.`{s.TargetTableFKeyRelationColumnName}` = sourceTable.`{s.SourceTableFKeyRelationColumnName}`")) }
 where sourceTable.Id = {id}
 ";
-                        using (var uwo = unitOfWorkManager.Begin(System.Transactions.TransactionScopeOption.RequiresNew))
+                        using (var uow = unitOfWorkManager.Begin(System.Transactions.TransactionScopeOption.RequiresNew))
                         {
                             _repository.Execute(sql);
-                            uwo.Complete();
+                            uow.Complete();
                         }
                     }
                     catch (Exception ex)
@@ -148,10 +148,10 @@ group by targetTableFKeyRelation.Id;";
             {
                 // A separate transaction keeps this read apart from any transaction the caller has
                 // open.
-                using (var uwo = unitOfWorkManager.Begin(System.Transactions.TransactionScopeOption.RequiresNew))
+                using (var uow = unitOfWorkManager.Begin(System.Transactions.TransactionScopeOption.RequiresNew))
                 {
                     var queryResult = _repository.Query<RedundantRelationalEntity>(sql, new { tableName }).ToList();
-                    uwo.Complete();
+                    uow.Complete();
                     return queryResult;
                 }
             }

@@ -35,7 +35,7 @@ namespace Saas.DbTables.Management
         public DraraNixManagerment(IDapperRepository<DraraNixEntity, int> repository,
             IDapperRepository<DraraNixColumnEntity, int> columnRepository,
             IDapperRepository<DraraNixFKeyEntity, int> fKeyRepository,
-            IDapperRepository<DraraNixFKeyRelationEntity, int> fKeyRelation,
+            IDapperRepository<DraraNixFKeyRelationEntity, int> fKeyRelationRepository,
             IUpdateRedundantDataServiceHelper updateRedundantDataServiceHelper,
             IObjectMapper objectMapper,
             ILogger logger)
@@ -43,7 +43,7 @@ namespace Saas.DbTables.Management
             _repository = repository;
             _columnRepository = columnRepository;
             _fKeyRepository = fKeyRepository;
-            _fKeyRelationRepository = fKeyRelation;
+            _fKeyRelationRepository = fKeyRelationRepository;
             this.updateRedundantDataServiceHelper = updateRedundantDataServiceHelper;
             this.objectMapper = objectMapper;
             this.logger = logger;
@@ -62,9 +62,9 @@ namespace Saas.DbTables.Management
             expression = inputDo.DbTableInfo == default ? expression : expression.And(a => a.TableInfoId == inputDo.DbTableInfo);
             expression = string.IsNullOrEmpty(inputDo.Describe) ? expression : expression.And(a => a.Describe.Contains(inputDo.Describe));
 
-            var doList = await _repository.GetAllPagedAsync(expression, inputDo.PageNumber, inputDo.ItemsPerPage, inputDo.SortingProperty, inputDo.Ascending);
+            var entityList = await _repository.GetAllPagedAsync(expression, inputDo.PageNumber, inputDo.ItemsPerPage, inputDo.SortingProperty, inputDo.Ascending);
 
-            return objectMapper.Map<List<DraraNixDo>>(doList.ToList());
+            return objectMapper.Map<List<DraraNixDo>>(entityList.ToList());
         }
 
         public virtual async Task<int> GetListTotalCount(DraraNixGetListInputDo inputDo)
@@ -480,29 +480,29 @@ WHERE
             // Redundant-source columns are looked up by RKeyColumnId, which can belong to another
             // table. RColumnId and the foreign key's FColumnId are found in this table's own
             // lists.
-            var (tableSource, columnSource) = getTableFKeyRelationsEntryDo(source);
+            var (tableSource, columnSource) = getTableFKeyRelationsEntrySource(source);
             #endregion
 
             foreach (var row in source)
             {
                 #region 构建实体
-                var sheetDoRow = objectMapper.Map<DraraNixFKeyRelationDo>(row);
+                var fKeyRelationDoRow = objectMapper.Map<DraraNixFKeyRelationDo>(row);
                 #endregion
 
                 var columnSourceRow = columnSource.FirstOrDefault(f => f.Id == row.RKeyColumnId);
                 var dbSourceRow = tableSource.FirstOrDefault(f => f.Id == columnSourceRow.FId);
-                sheetDoRow.RColumnSourceTableName = dbSourceRow.DbTable;
-                sheetDoRow.RColumnSourceTableAlias = dbSourceRow.DbTableName;
+                fKeyRelationDoRow.RColumnSourceTableName = dbSourceRow.DbTable;
+                fKeyRelationDoRow.RColumnSourceTableAlias = dbSourceRow.DbTableName;
 
-                sheetDoRow.FColumnName = draraNixColumnDos.FirstOrDefault(f => f.Id == draraNixFKeyDos.FirstOrDefault(ff => ff.Id == row.FKeyId).FColumnId).Column;
-                sheetDoRow.FColumnAlias = draraNixColumnDos.FirstOrDefault(f => f.Id == draraNixFKeyDos.FirstOrDefault(ff => ff.Id == row.FKeyId).FColumnId).ColumnName;
+                fKeyRelationDoRow.FColumnName = draraNixColumnDos.FirstOrDefault(f => f.Id == draraNixFKeyDos.FirstOrDefault(ff => ff.Id == row.FKeyId).FColumnId).Column;
+                fKeyRelationDoRow.FColumnAlias = draraNixColumnDos.FirstOrDefault(f => f.Id == draraNixFKeyDos.FirstOrDefault(ff => ff.Id == row.FKeyId).FColumnId).ColumnName;
 
-                sheetDoRow.RColumnName = draraNixColumnDos.FirstOrDefault(f => f.Id == row.RColumnId).Column;
-                sheetDoRow.RColumnAlias = draraNixColumnDos.FirstOrDefault(f => f.Id == row.RColumnId).ColumnName;
-                sheetDoRow.RColumnSourceTableColumnName = columnSourceRow.Column;
-                sheetDoRow.RColumnSourceTableColumnAlias = columnSourceRow.ColumnName;
+                fKeyRelationDoRow.RColumnName = draraNixColumnDos.FirstOrDefault(f => f.Id == row.RColumnId).Column;
+                fKeyRelationDoRow.RColumnAlias = draraNixColumnDos.FirstOrDefault(f => f.Id == row.RColumnId).ColumnName;
+                fKeyRelationDoRow.RColumnSourceTableColumnName = columnSourceRow.Column;
+                fKeyRelationDoRow.RColumnSourceTableColumnAlias = columnSourceRow.ColumnName;
 
-                result.Add(sheetDoRow);
+                result.Add(fKeyRelationDoRow);
             }
 
             return result;
@@ -538,7 +538,7 @@ WHERE
         /// </summary>
         /// <param name="tableFKeyRelationsEntryEntity"></param>
         /// <returns></returns>
-        private Tuple<List<DraraNixEntity>, List<DraraNixColumnEntity>> getTableFKeyRelationsEntryDo(IEnumerable<DraraNixFKeyRelationEntity> tableFKeyRelationsEntryEntity)
+        private Tuple<List<DraraNixEntity>, List<DraraNixColumnEntity>> getTableFKeyRelationsEntrySource(IEnumerable<DraraNixFKeyRelationEntity> tableFKeyRelationsEntryEntity)
         {
             var columnSourceTableName = AttributesUtil.GetAttribute<TableAttribute>(typeof(DraraNixColumnEntity)).Name;
             var columnSourceSql = "select * from " + columnSourceTableName + " where Id in (" + String.Join<int>(",", tableFKeyRelationsEntryEntity.Select(s => s.RKeyColumnId)) + ")";
@@ -741,9 +741,9 @@ WHERE
             var properties1 = obj1.GetType().GetProperties().ToList();
             var properties2 = obj2.GetType().GetProperties().ToList();
 
-            var intersetProperties = properties1.Where(w => properties2.Any(a => a.Name == w.Name));
+            var sharedProperties = properties1.Where(w => properties2.Any(a => a.Name == w.Name));
 
-            foreach (var row in intersetProperties)
+            foreach (var row in sharedProperties)
             {
                 var kk = row.Name;
                 var value1 = obj1.GetType().GetProperty(kk).GetValue(obj1, null);
