@@ -384,7 +384,7 @@ WHERE
                     IsMayNull = row.IS_NULLABLE.ToString() == "YES",
                     IsPrimaryKey = row.COLUMN_KEY.ToString() == "PRI",
                     DefaultValue = row.COLUMN_DEFAULT,
-                }); ;
+                });
             }
 
             return result;
@@ -572,7 +572,7 @@ WHERE
             {
                 await _columnRepository.UpdateAsync(entryEntity);
                 return;
-            };
+            }
 
             var insertedId = await _columnRepository.InsertAndGetIdAsync(entryEntity);
             draraNixColumnDo.Id = insertedId;
@@ -604,7 +604,7 @@ WHERE
             {
                 await _fKeyRepository.UpdateAsync(entryEntity);
                 return;
-            };
+            }
 
             var insertedId = await _fKeyRepository.InsertAndGetIdAsync(entryEntity);
             draraNixFKeyDo.Id = insertedId;
@@ -646,7 +646,7 @@ WHERE
             {
                 await _fKeyRelationRepository.UpdateAsync(entryEntity);
                 return;
-            };
+            }
 
             var insertedId = await _fKeyRelationRepository.InsertAndGetIdAsync(entryEntity);
             draraNixFKeyRelationDo.Id = insertedId;
@@ -678,11 +678,7 @@ WHERE
                     var columnAlias = deletedTableColumnEntry.FirstOrDefault(f => f.Id.Equals(item.Key)).ColumnName;
 
                     checkMessage.AppendLine($"{columnAlias}({columnName})已被以下表标记为【外键】<br/>");
-                    checkMessage.AppendLine(string.Join("、", item.Select(s =>
-                    {
-                        var tableName = "{0}({1})";
-                        return string.Format(tableName, s.tableAlias, s.tableName);
-                    })) + "<br/>");
+                    checkMessage.AppendLine(string.Join("、", item.Select(s => string.Format("{0}({1})", s.tableAlias, s.tableName))) + "<br/>");
                 });
 
                 checkMessage.AppendLine($"这个字段不允许删除<br/>");
@@ -702,11 +698,7 @@ WHERE
                     var columnAlias = deletedTableColumnEntry.FirstOrDefault(f => f.Id.Equals(item.Key)).ColumnName;
 
                     checkMessage.AppendLine($"{columnAlias}({columnName})已被以下表标记为【冗余字段】<br/>");
-                    checkMessage.AppendLine(string.Join("、", item.Select(s =>
-                    {
-                        var tableName = "{0}({1})";
-                        return string.Format(tableName, s.tableAlias, s.tableName);
-                    })) + "<br/>");
+                    checkMessage.AppendLine(string.Join("、", item.Select(s => string.Format("{0}({1})", s.tableAlias, s.tableName))) + "<br/>");
                 });
 
                 checkMessage.AppendLine($"这个字段不允许删除<br/>");
@@ -745,9 +737,8 @@ WHERE
 
             foreach (var row in sharedProperties)
             {
-                var kk = row.Name;
-                var value1 = obj1.GetType().GetProperty(kk).GetValue(obj1, null);
-                var value2 = obj2.GetType().GetProperty(kk).GetValue(obj2, null);
+                var value1 = obj1.GetType().GetProperty(row.Name).GetValue(obj1, null);
+                var value2 = obj2.GetType().GetProperty(row.Name).GetValue(obj2, null);
 
                 if (!Equals(value1, value2))
                 {
