@@ -369,8 +369,8 @@ WHERE
 	AND TABLE_SCHEMA = DATABASE()";
 
             // Reads the live schema of the named table in the connection's own database.
-            // COLUMN_KEY comes from the INFORMATION_SCHEMA layout used with the backtick-quoted SQL
-            // above, and "PRI" there marks a primary-key column.
+            // COLUMN_KEY comes from MySQL's INFORMATION_SCHEMA layout, and "PRI" there marks a
+            // primary-key column.
             var dynamicSet = _repository.Query<dynamic>(sql, new { tableName });
 
             var result = new List<DraraNixColumnDo>();
